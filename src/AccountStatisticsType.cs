@@ -1,0 +1,5 @@
+namespace SolvaVo.App.FreeSMS {
+	enum AccountStatisticsType {
+		Text
+	}
+}

@@ -1,0 +1,4 @@
+namespace SolvaVo.App.FreeSMS {
+	class SentHistory {
+	}
+}
