@@ -43,7 +43,8 @@ namespace SolvaVo.App.FreeSMS {
 		}
 
 		public WebProxy TheProxy {
-			set {				TheWebAgent.TheProxy = value;			} get {				return TheWebAgent.TheProxy;			}
+			set { TheWebAgent.TheProxy = value; }
+			get { return TheWebAgent.TheProxy; }
 		}
 
 		public bool SupportsHistory {
