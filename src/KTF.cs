@@ -71,29 +71,29 @@ namespace SolvaVo.App.FreeSMS {
 			TheWebAgent.GoToNext("https://pimsaddr.show.co.kr/showpims20/address/data_out_selfield.asp");
 			string RequestResult = TheWebAgent.SendRequestAndReadAllHtml();
 
-			int popBegin = 0;
-			int popEnd = 0;
+			int posBegin = 0;
+			int posEnd = 0;
 			List<GroupInfo> Groups = new List<GroupInfo>();
 			GroupInfo groupinfo;
 			while (true) {
 				// Each <option value="..."> on the field-selection page is read as one address
 				// group: the value becomes the code and the text up to the next '<' becomes the
 				// name.
-				popBegin = RequestResult.IndexOf(@"<option value=""", popEnd);
-				if (popBegin < 0)
+				posBegin = RequestResult.IndexOf(@"<option value=""", posEnd);
+				if (posBegin < 0)
 					break;
 
-				popBegin += @"<option value=""".Length;
+				posBegin += @"<option value=""".Length;
 
-				popEnd = RequestResult.IndexOf(@"""", popBegin);
+				posEnd = RequestResult.IndexOf(@"""", posBegin);
 
 				groupinfo = new GroupInfo();
 
-				groupinfo.Code = RequestResult.Substring(popBegin, popEnd - popBegin);
-				popBegin = RequestResult.IndexOf(">", popEnd) + 1;
-				popEnd = RequestResult.IndexOf("<", popBegin);
+				groupinfo.Code = RequestResult.Substring(posBegin, posEnd - posBegin);
+				posBegin = RequestResult.IndexOf(">", posEnd) + 1;
+				posEnd = RequestResult.IndexOf("<", posBegin);
 
-				groupinfo.Name = RequestResult.Substring(popBegin, popEnd - popBegin);
+				groupinfo.Name = RequestResult.Substring(posBegin, posEnd - posBegin);
 
 				Groups.Add(groupinfo);
 			}
@@ -107,17 +107,17 @@ namespace SolvaVo.App.FreeSMS {
 
 				RequestResult = TheWebAgent.SendRequestAndReadAllHtml();
 
-				popBegin = 0;
-				popEnd = 0;
+				posBegin = 0;
+				posEnd = 0;
 				// The first line of the download is skipped as a header. Only lines ending in CRLF
 				// are read, so a last line with no trailing CRLF is dropped.
-				popBegin = RequestResult.IndexOf("\r\n") + "\r\n".Length;
+				posBegin = RequestResult.IndexOf("\r\n") + "\r\n".Length;
 				while (true) {
-					popEnd = RequestResult.IndexOf("\r\n", popBegin);
-					if (popEnd < 0)
+					posEnd = RequestResult.IndexOf("\r\n", posBegin);
+					if (posEnd < 0)
 						break;
 
-					string Item = RequestResult.Substring(popBegin, popEnd - popBegin);
+					string Item = RequestResult.Substring(posBegin, posEnd - posBegin);
 
 					string[] Entries = Item.Split(',');
 
@@ -127,7 +127,7 @@ namespace SolvaVo.App.FreeSMS {
 
 					Contacts.Add(ThisContact);
 
-					popBegin = popEnd + "\r\n".Length;
+					posBegin = posEnd + "\r\n".Length;
 				}
 			}
 
